@@ -82,13 +82,3 @@ internal sealed record LauncherOptions(bool RegisterOnLaunch, bool UseLegacySett
         return target;
     }
 }
-
-internal sealed record LogEntry(DateTimeOffset Time, string State, string Message, string Detail)
-{
-    internal string Body => $"{ReadableLog.Header(Time)}\n{ReadableLog.Line(Time, State, Message)}";
-    /// <summary>
-    /// Always rendered at UTC+9 whatever offset Time carries. For example, 00:00 UTC is written as
-    /// 09:00 +09:00.
-    /// </summary>
-    internal string Technical => $"{Time.ToOffset(TimeSpan.FromHours(9)).ToString("yyyy-MM-dd HH:mm:ss.fff zzz", CultureInfo.InvariantCulture)} | {State} | {Message} | {Detail}";
-}

@@ -45,6 +45,26 @@ internal static partial class ReadableLog
         return $"{(korean.Hour < 12 ? "오전" : "오후")} {hour}:{korean.Minute:00}:{korean.Second:00} | {state} | {message}";
     }
 
+    internal static LogEntry Record(string path, string state, string message, string detail = "",
+        DateTimeOffset? time = null)
+    {
+        var entry = new LogEntry(time ?? DateTimeOffset.Now, state, message, Redact(detail));
+        var day = DateOnly.FromDateTime(entry.Time.ToOffset(TimeSpan.FromHours(9)).DateTime);
+        lock (Gate)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
+            // The date header opens each Korean day of each log, so the lines below it can show the
+            // time alone.
+            var header = LastDate.TryGetValue(path, out var last) && last == day
+                ? ""
+                : Header(entry.Time) + Environment.NewLine;
+            File.AppendAllText(path, header + Line(entry.Time, state, message) + Environment.NewLine
+                + entry.Technical + Environment.NewLine);
+            LastDate[path] = day;
+        }
+        return entry;
+    }
+
     [DllImport("user32.dll", CharSet = CharSet.Unicode)]
     private static extern int MessageBoxW(IntPtr owner, string text, string caption, uint style);
 
@@ -71,7 +91,7 @@ internal static partial class ReadableLog
             $"{exception.GetType().Name}: {exception.Message}; Log={path}", time);
     }
 
-    internal static void Show(LogEntry entry, string title, bool error)
+    internal static void Show(LogEntry entry, string title, bool error = false)
     {
         const uint yesNo = 4;
         int answer = MessageBoxW(IntPtr.Zero, entry.Body + "\n\n자세히 보기: 예 · 닫기: 아니요",
