@@ -21,6 +21,7 @@ public sealed class JobTests : IDisposable
     public JobTests()
     {
         Directory.CreateDirectory(Application);
+        Directory.CreateDirectory(Path.Combine(root, "home"));
         foreach (var file in Directory.GetFiles(Setting("LauncherOutput")))
             File.Copy(file, Path.Combine(Application, Path.GetFileName(file)));
     }
@@ -171,7 +172,6 @@ public sealed class JobTests : IDisposable
             RedirectStandardError = true,
             WorkingDirectory = root
         };
-        Directory.CreateDirectory(Path.Combine(root, "home"));
         start.Environment["HOME"] = Path.Combine(root, "home");
         foreach (var (name, value) in environment)
             start.Environment[name] = value;
