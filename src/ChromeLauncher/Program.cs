@@ -159,7 +159,7 @@ static class Program
     }
 
     /// <summary>If Chrome changed itself, keep the new files, validate their essentials and produce one log entry per ZIP.</summary>
-    static void HandleCompletedManualUpdate(string applicationDirectory, string etcDirectory, string chromePath, string chromeHashBeforeLaunch, string logPath, bool standalone = false)
+    static void HandleCompletedManualUpdate(string applicationDirectory, string productDirectory, string chromePath, string chromeHashBeforeLaunch, string logPath, bool standalone = false)
     {
         var chromeHashAfter = Hash(chromePath);
         // Equal hashes only mean the executable did not change. They do not prove that no other
@@ -196,7 +196,7 @@ static class Program
         File.WriteAllText(Path.Combine(applicationDirectory, "PORTABLE-VERSION.txt"), metadata, new UTF8Encoding(false));
         // Packages go beside the product folder. With the product at D:\Apps\Product, they land in
         // D:\Apps\releases\Chrome.
-        var outputDirectory = Path.Combine(Directory.GetParent(etcDirectory)?.FullName ?? etcDirectory, "releases", productName);
+        var outputDirectory = Path.Combine(Directory.GetParent(productDirectory)?.FullName ?? productDirectory, "releases", productName);
         Directory.CreateDirectory(outputDirectory);
         // The timestamp is local time to the second. Create mode fails if a package with the same
         // name already exists.

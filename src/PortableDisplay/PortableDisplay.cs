@@ -32,7 +32,7 @@ internal sealed record LauncherOptions(bool RegisterOnLaunch, bool UseLegacySett
             if (at <= 0)
                 throw new InvalidDataException("LauncherManifest.txt에 key=value 형식이 아닌 줄이 있습니다. 원본을 보존하고 해당 줄을 확인하세요.");
             var key = line[..at].Trim();
-            var text2 = line[(at + 1)..].Trim();
+            var value = line[(at + 1)..].Trim();
             // SettingsDirectory is rejected outright rather than ignored.
             if (key.Equals("SettingsDirectory", StringComparison.OrdinalIgnoreCase))
                 throw new InvalidDataException("저장 경로 변경 항목은 아직 지원하지 않습니다. 원본을 보존하고 SettingsDirectory 항목을 제거하면 기존 경로를 사용합니다.");
@@ -45,7 +45,7 @@ internal sealed record LauncherOptions(bool RegisterOnLaunch, bool UseLegacySett
                 throw new InvalidDataException("LauncherManifest.txt의 실행 설정 키가 중복되었습니다. 원본을 보존하고 중복 항목을 확인하세요.");
             // bool.TryParse accepts "true" or "false" in any letter case. Any other value aborts
             // parsing without falling back to defaults.
-            if (!bool.TryParse(text2, out var parsed))
+            if (!bool.TryParse(value, out var parsed))
                 throw new InvalidDataException("실행 설정 값은 true 또는 false여야 합니다. 설정을 자동 초기화하지 않았습니다.");
             if (key.Equals("RegisterOnLaunch", StringComparison.OrdinalIgnoreCase))
                 register = parsed;
